@@ -9,6 +9,7 @@ Describe 'PRITERIO Connect.exe' {
     }
 
     BeforeEach {
+        rm -rf $TestDrive/*
         cp -r "$PSScriptRoot/../stubs/windows" $TestDrive
         $env:SystemRoot = "$TestDrive/windows"
         $env:ProgramData = "$TestDrive/ProgramData"
